@@ -36,7 +36,7 @@ namespace KNmMreviBD.Tests
         {
             if (this.host != null)
             {
-                this.host.Abort();
+                this.host.Close();
             }
             this.host = ServidorApp.Abrir(int.Parse(this.Puerto), new Dictionary<string, string> { { "ana", clave } });
         }

@@ -36,9 +36,13 @@ namespace AppServer
                 baseDatos.Open();
             }
             ServidorApp.usuarios = usuarios;
+            // Mono's net.tcp listener can miss a connection that arrives just as it starts to wait,
+            // until its wait, the receive timeout, ends. A short one makes it look again each
+            // second; idle sessions stay open.
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            binding.ReceiveTimeout = TimeSpan.FromSeconds(1);
             ServiceHost host = new ServiceHost(typeof(ServidorApp));
-            host.AddServiceEndpoint(typeof(IKNmMreviWCF), new NetTcpBinding(SecurityMode.None),
-                "net.tcp://localhost:" + puerto + "/IKNmMreviWCF");
+            host.AddServiceEndpoint(typeof(IKNmMreviWCF), binding, "net.tcp://localhost:" + puerto + "/IKNmMreviWCF");
             host.Open();
             return host;
         }
