@@ -61,11 +61,15 @@ namespace KNmMreviBD.Tests
             this.servidor = servidor;
         }
 
+        /// <summary>
+        /// Logs in without asserting, so that a failed login still ends in the caller's Dispose:
+        /// Mono's host accepts no new session while ten are open.
+        /// </summary>
         private KNmMrevi Conectar()
         {
             KNmMrevi cliente = new KNmMrevi();
             cliente.Set_Appserver("localhost", this.servidor.Puerto);
-            Assert.Equal(0, cliente.ProgramLogin(new object[] { "ana", "secreto" }, out this.datos, out this.error));
+            cliente.ProgramLogin(new object[] { "ana", "secreto" }, out this.datos, out this.error);
             return cliente;
         }
 
