@@ -44,7 +44,7 @@ namespace KNmMreviBD
     {
         /// <summary>
         /// This is a session channel, because the contract requires a session. A new one is created
-        /// whenever Set_Appserver runs, including on every reconnect.
+        /// whenever Set_Appserver runs, including on every reconnect, and the old one is aborted.
         /// </summary>
         private ServiceReference.IKNmMreviWCF com;
         private object g_data_in;
@@ -88,6 +88,10 @@ namespace KNmMreviBD
         {
             this.g_valueA = valueA;
             this.g_valueB = valueB;
+            // The channel being replaced is aborted, as it may be faulted, so that its server
+            // session does not stay open.
+            if (this.com != null)
+                ((System.ServiceModel.IClientChannel)this.com).Abort();
             this.com = new ServiceWrapper<ServiceReference.IKNmMreviWCF>(valueA, valueB).Channel;
         }
 
@@ -606,8 +610,7 @@ namespace KNmMreviBD
             {
                 System.ServiceModel.IClientChannel channel = (System.ServiceModel.IClientChannel)this.com;
                 // Calling Close on a faulted channel throws, so a faulted channel is aborted
-                // instead. Only the current channel is released. Channels replaced by earlier
-                // reconnects are not touched here.
+                // instead. Channels replaced by earlier reconnects were aborted by Set_Appserver.
                 if (channel.State == System.ServiceModel.CommunicationState.Faulted)
                     channel.Abort();
                 else

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using AppServer;
@@ -86,6 +87,10 @@ namespace KNmMreviBD.Tests
             {
                 Assert.Equal(new object[] { "ana" }, this.datos);
                 Assert.Equal("", this.error);
+                // Connecting again releases the channel it replaces, and with it the server session.
+                ICommunicationObject anterior = (ICommunicationObject)typeof(KNmMrevi).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
+                cliente.Set_Appserver("localhost", this.servidor.Puerto);
+                Assert.Equal(CommunicationState.Closed, anterior.State);
             }
         }
 
