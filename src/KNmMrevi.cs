@@ -13,7 +13,7 @@ namespace KNmMreviBD
    ComVisible(true)]
     public interface IKNmMrevi
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 
@@ -51,11 +51,11 @@ namespace KNmMreviBD
         private object g_data_out;
         private string g_Txterror;
         /// <summary>
-        /// g_valueA and g_valueB keep the last Set_Appserver arguments so InicializaServer can
+        /// g_servidor and g_puerto keep the last Set_Appserver arguments so InicializaServer can
         /// rebuild the channel with the same values.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
         /// <summary>
         /// This is the user-facing text for timeouts and lost connections in the methods that do
         /// not reconnect. The exception type name is put in front of it.
@@ -73,7 +73,7 @@ namespace KNmMreviBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(this.g_valueA, this.g_valueB);
+            Set_Appserver(this.g_servidor, this.g_puerto);
             // ProgramLogin returns 0 rather than throwing when the connection itself fails. So
             // this only throws when the service answers with 1, and a still-unreachable server
             // shows up on the retried call instead.
@@ -84,15 +84,15 @@ namespace KNmMreviBD
         }
 
         #region Metodos AppServer
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
+            this.g_servidor = servidor;
+            this.g_puerto = puerto;
             // The channel being replaced is aborted, as it may be faulted, so that its server
             // session does not stay open.
             if (this.com != null)
                 ((System.ServiceModel.IClientChannel)this.com).Abort();
-            this.com = new ServiceWrapper<ServiceReference.IKNmMreviWCF>(valueA, valueB).Channel;
+            this.com = new ServiceWrapper<ServiceReference.IKNmMreviWCF>(servidor, puerto).Channel;
         }
 
         /// <summary>

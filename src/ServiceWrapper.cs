@@ -8,13 +8,10 @@ namespace KactusDiscovery
     /// </summary>
     public class ServiceWrapper<T>
     {
-        /// <summary>
-        /// valueA is the app server's host name and valueB its port.
-        /// </summary>
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string puerto)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+                new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/" + typeof(T).Name));
             this.Channel = factory.CreateChannel();
         }
 
