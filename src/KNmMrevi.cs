@@ -147,7 +147,7 @@ namespace KNmMreviBD
             object[] a;
             // The contract needs object[]. A single scalar such as 5 is sent as { 5 }, and an
             // array is passed through unchanged.
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
                 a = (object[])Params;
             else
             {
@@ -395,7 +395,7 @@ namespace KNmMreviBD
             {
                 object[] arrayOut;
                 int retorno = this.com.Generic(arrayIn, out arrayOut);
-                    pDataOUT = arrayOut;
+                pDataOUT = arrayOut;
                 return retorno;
             }
             catch (System.ServiceModel.FaultException exFault)
@@ -504,8 +504,7 @@ namespace KNmMreviBD
                 // The cast is inside the try, so a non-array input is reported through the general
                 // handler as a COMException carrying the type name.
                 object[] arrayIn = (object[])pDataIN;
-                int retorno = this.com.GenerarRMT(arrayIn);
-                return retorno;
+                return this.com.GenerarRMT(arrayIn);
             }
             catch (System.ServiceModel.FaultException exFault)
             {
