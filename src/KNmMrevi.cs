@@ -550,9 +550,9 @@ namespace KNmMreviBD
         }
 
         /// <summary>
-        /// This is one of the four calls that reconnect, along with AS_ApplyUpdates, AS_GetRecords
-        /// and AS_GetParams. The SQL may be sent twice if the first attempt reached the server
-        /// before the connection failed.
+        /// This is one of the three calls that reconnect after a timeout as well as after a lost
+        /// connection, along with AS_ApplyUpdates and AS_GetRecords. The SQL may be sent twice if
+        /// the first attempt reached the server before the connection failed.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {

@@ -309,7 +309,7 @@ namespace KNmMreviBD.Tests
         }
 
         [Fact]
-        public void InputsAreWrappedOrRejectedAsTheCommentsSay()
+        public void DBNullAndScalarInputsAreWrappedAndOtherInputsFailTheirCast()
         {
             using (KNmMrevi cliente = this.Conectar())
             {

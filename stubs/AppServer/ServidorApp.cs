@@ -1,5 +1,5 @@
 // Stand-in for the app server, which no registry serves: it answers each IKNmMreviWCF call from
-// what it is sent and from one in-memory SQLite database, so that KNmMrevi's jobs run here.
+// what it is sent and from one in-memory SQLite database, so that KNmMrevi's calls run here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
